@@ -37,7 +37,6 @@ namespace FenleNix.Tests
         public async Task SelfUpdateDownloadsTheCheckedInstaller()
         {
             using var box = new Sandbox();
-            box.Publish("1.0.0");
             Sandbox.Write(box.Pack, "FenleNix-1.1.0.exe", "new app");
             File.WriteAllText(Path.Combine(box.Pack, "release.json"), "{\"version\":\"1.0.0\",\"installerFile\":\"FenleNix-1.1.0.exe\",\"installerVersion\":\"1.1.0\"}");
 
